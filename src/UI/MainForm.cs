@@ -68,9 +68,10 @@ namespace SyneFen.UI
             _refreshTimer.Tick += OnRefreshTimerTick;
             _refreshTimer.Start();
 
-            // Buffered entries are loaded before monitoring starts, so start-up messages show up
-            // in the box.
+            // Buffered entries are loaded now and again once the handle exists, so start-up
+            // messages, which OnLogEntry skips until then, show up in the box.
             LoadBufferedLogs();
+            HandleCreated += (sender, e) => LoadBufferedLogs();
             RefreshPairsList();
             UpdateTrayAndStatus();
 
@@ -123,6 +124,9 @@ namespace SyneFen.UI
 
             Panel pnlTop = new Panel();
             pnlTop.Dock = DockStyle.Top;
+            // The panel gets its docked width before the right-anchored Encerrar button is added,
+            // so the anchor keeps that button inside the window.
+            pnlTop.Width = ClientSize.Width;
             pnlTop.Height = 46;
             pnlTop.Padding = new Padding(10, 8, 10, 6);
             pnlTop.BackColor = SystemColors.ControlLight;
@@ -255,6 +259,8 @@ namespace SyneFen.UI
 
             Panel pnlLogHeader = new Panel();
             pnlLogHeader.Dock = DockStyle.Top;
+            // Same as pnlTop: the docked width comes first, then the right-anchored buttons.
+            pnlLogHeader.Width = ClientSize.Width - pnlLog.Padding.Horizontal;
             pnlLogHeader.Height = 28;
 
             Label lblLogTitle = new Label();
@@ -799,7 +805,7 @@ namespace SyneFen.UI
 
         /// <summary>
         /// Entries can arrive before the window handle exists, or while the form is being torn
-        /// down. Those are skipped here, and ShowFromTray and the constructor rebuild the box from
+        /// down. Those are skipped here, and ShowFromTray and handle creation rebuild the box from
         /// the logger's buffer.
         /// </summary>
         private void OnLogEntry(LogEntry entry)
