@@ -885,6 +885,11 @@ namespace SyneFen.Services
             for (int i = 0; i < patterns.Length; i++)
             {
                 string normalized = patterns[i].Replace('/', '\\').TrimStart('\\');
+                // "*.*" takes every file, as on Windows, including names without a dot.
+                if (normalized == "*.*")
+                {
+                    normalized = "*";
+                }
                 bool isPath = normalized.IndexOf('\\') >= 0;
                 string escaped = Regex.Escape(normalized).Replace("\\*", ".*").Replace("\\?", ".");
                 FilterRule rule;
