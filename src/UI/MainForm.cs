@@ -181,6 +181,10 @@ namespace SyneFen.UI
             SplitContainer splitMain = new SplitContainer();
             splitMain.Dock = DockStyle.Fill;
             splitMain.Orientation = Orientation.Horizontal;
+            // Like pnlTop, the container gets its docked height first: at the default 100 px the
+            // splitter distance and minimum panel sizes below do not fit, so the distance is
+            // clamped or setting a minimum size throws.
+            splitMain.Height = ClientSize.Height - pnlTop.Height - statusStrip.Height;
             splitMain.SplitterDistance = 265;
             splitMain.Panel1MinSize = 160;
             splitMain.Panel2MinSize = 120;

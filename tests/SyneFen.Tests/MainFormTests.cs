@@ -230,6 +230,8 @@ namespace SyneFen.Tests
                         Button button = Ui.Find<Button>(app.Form, text);
                         Assert.InRange(button.Right, 100, button.Parent.ClientSize.Width);
                     }
+                    // The pairs list keeps about the 265 px it is given; the log box has the rest.
+                    Assert.InRange(Ui.First<SplitContainer>(app.Form).SplitterDistance, 250, 290);
                     TextBox log = Ui.First<TextBox>(app.Form);
                     Assert.True(Wait.For(() => log.Text.Contains("Iniciando monitoramento")));
                     Ui.Click(app.Form, "Limpar Tela");
