@@ -308,11 +308,11 @@ namespace SyneFen.Services
             try
             {
                 // Creating a folder with content, such as a move or paste, may not raise an event
-                // per file, so a new folder is mirrored and its files are listed. Changed events
-                // on folders are ignored.
+                // per file, so with subfolders included a new folder is mirrored and its files are
+                // listed. Changed events on folders are ignored.
                 if (Directory.Exists(e.FullPath))
                 {
-                    if (e.ChangeType == WatcherChangeTypes.Created)
+                    if (e.ChangeType == WatcherChangeTypes.Created && _pair.IncludeSubdirectories)
                     {
                         EnsureTargetDirectory(e.FullPath);
                         QueueDirectoryContents(e.FullPath);
@@ -350,8 +350,11 @@ namespace SyneFen.Services
 
                 if (Directory.Exists(e.FullPath))
                 {
-                    EnsureTargetDirectory(e.FullPath);
-                    QueueDirectoryContents(e.FullPath);
+                    if (_pair.IncludeSubdirectories)
+                    {
+                        EnsureTargetDirectory(e.FullPath);
+                        QueueDirectoryContents(e.FullPath);
+                    }
                 }
                 else if (MatchesFilter(e.FullPath))
                 {
@@ -426,15 +429,11 @@ namespace SyneFen.Services
                 return;
             }
 
-            SearchOption searchOption = _pair.IncludeSubdirectories
-                ? SearchOption.AllDirectories
-                : SearchOption.TopDirectoryOnly;
-
             try
             {
-                // GetFiles throws if any folder in the tree cannot be read, and then no file from
-                // this listing is queued. Only the warning is left.
-                string[] files = Directory.GetFiles(directoryPath, "*", searchOption);
+                // Each folder is listed on its own, so a folder that cannot be read leaves only
+                // its warning and the rest of the tree is still queued.
+                string[] files = Directory.GetFiles(directoryPath, "*", SearchOption.TopDirectoryOnly);
                 for (int i = 0; i < files.Length; i++)
                 {
                     if (!_running)
@@ -446,6 +445,15 @@ namespace SyneFen.Services
                     if (MatchesFilter(filePath))
                     {
                         Enqueue(filePath, PendingKind.CopyFile, 50);
+                    }
+                }
+
+                if (_pair.IncludeSubdirectories)
+                {
+                    string[] subdirectories = Directory.GetDirectories(directoryPath);
+                    for (int i = 0; i < subdirectories.Length; i++)
+                    {
+                        QueueDirectoryContents(subdirectories[i]);
                     }
                 }
             }

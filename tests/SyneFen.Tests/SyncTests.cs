@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using SyneFen.Models;
 using SyneFen.Services;
@@ -28,6 +29,71 @@ namespace SyneFen.Tests
                     Assert.True(Wait.For(() => box.Copied("depois.txt") && box.Copied(Path.Combine("sub", "dentro.txt"))));
                     Thread.Sleep(500);
                     Assert.False(box.Copied("ignorar.tmp"));
+                }
+            }
+        }
+
+        [Fact]
+        public void WithoutIncluirSubpastasNoFolderIsMirroredNorOneMovedInOrRenamed()
+        {
+            using (Sandbox box = new Sandbox())
+            {
+                box.Put(Path.Combine("sub", "antes.txt"), "a");
+                string outside = Path.Combine(box.Root, "fora");
+                Directory.CreateDirectory(outside);
+                File.WriteAllText(Path.Combine(outside, "dentro.txt"), "b");
+                AppConfig config = box.Load("", "IncluirSubpastas=false");
+                using (SyncManager manager = new SyncManager(config, box.NewLogger(config)))
+                {
+                    manager.Start(true);
+                    Directory.Move(outside, Path.Combine(box.Source, "movida"));
+                    Directory.Move(Path.Combine(box.Source, "sub"), Path.Combine(box.Source, "renomeada"));
+                    box.Put("topo.txt", "c");
+                    Assert.True(Wait.For(() => box.Copied("topo.txt")));
+                    Thread.Sleep(500);
+                    Assert.Equal(new[] { Path.Combine(box.Destination, "topo.txt") }, Directory.GetFileSystemEntries(box.Destination));
+                }
+            }
+        }
+
+        [DllImport("libc")]
+        private static extern int chmod(string path, int mode);
+
+        [DllImport("libc")]
+        private static extern int geteuid();
+
+        [DllImport("libc")]
+        private static extern int seteuid(int uid);
+
+        [Fact]
+        public void AFolderThatCannotBeReadLeavesTheRestOfTheTreeMirrored()
+        {
+            using (Sandbox box = new Sandbox())
+            {
+                box.Put("topo.txt", "a");
+                box.Put(Path.Combine("aberta", "b.txt"), "b");
+                string locked = Path.GetDirectoryName(box.Put(Path.Combine("trancada", "c.txt"), "c"));
+                chmod(locked, 0);
+                chmod(box.Destination, 511);
+                AppConfig config = box.Load("ManterLogEmArquivo=false", "");
+                // Root reads every folder, so root runs the scan as nobody.
+                bool root = geteuid() == 0;
+                if (root)
+                    seteuid(65534);
+                try
+                {
+                    using (SyncManager manager = new SyncManager(config, box.NewLogger(config)))
+                    {
+                        manager.Start(true);
+                        Assert.True(Wait.For(() => box.Copied("topo.txt") && box.Copied(Path.Combine("aberta", "b.txt"))));
+                        Assert.False(box.Copied(Path.Combine("trancada", "c.txt")));
+                    }
+                }
+                finally
+                {
+                    if (root)
+                        seteuid(0);
+                    chmod(locked, 493);
                 }
             }
         }
