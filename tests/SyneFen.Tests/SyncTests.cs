@@ -73,6 +73,7 @@ namespace SyneFen.Tests
                 box.Put("topo.txt", "a");
                 box.Put(Path.Combine("aberta", "b.txt"), "b");
                 string locked = Path.GetDirectoryName(box.Put(Path.Combine("trancada", "c.txt"), "c"));
+                // Modes in decimal: 511 is 0777, 493 is 0755.
                 chmod(locked, 0);
                 chmod(box.Destination, 511);
                 AppConfig config = box.Load("ManterLogEmArquivo=false", "");
