@@ -18,7 +18,7 @@ namespace SyneFen.Services
         private readonly object _sync = new object();
         private readonly List<SyncWorker> _workers = new List<SyncWorker>();
         private readonly Logger _logger;
-        private SyneFen.Models.AppConfig _config;
+        private AppConfig _config;
         private Timer _watchdogTimer;
         private bool _isMonitoring;
         private bool _disposed;
@@ -33,7 +33,7 @@ namespace SyneFen.Services
             }
         }
 
-        public SyneFen.Models.AppConfig Config
+        public AppConfig Config
         {
             get
             {
@@ -41,7 +41,7 @@ namespace SyneFen.Services
             }
         }
 
-        public SyncManager(SyneFen.Models.AppConfig config, Logger logger)
+        public SyncManager(AppConfig config, Logger logger)
         {
             _config = config;
             _logger = logger;
