@@ -118,8 +118,7 @@ namespace SyneFen.Services
 
             for (int i = 0; i < lines.Length; i++)
             {
-                string raw = lines[i];
-                string line = raw.Trim();
+                string line = lines[i].Trim();
                 if (line.Length == 0)
                     continue;
                 // Only whole-line comments exist. A ';' after a value stays part of the value,
