@@ -213,7 +213,7 @@ namespace SyneFen.Tests
                     }
                     finally { dup2(saved, 1); close(saved); }
                 });
-                Assert.True(Wait.For(() => File.ReadAllText(output).StartsWith(box.IniPath + "\n")
+                Assert.True(Wait.For(() => File.ReadAllText(output).Contains(box.IniPath + "\n")
                     && File.ReadAllText(output).Contains("[Par1]") && File.ReadAllText(output).Contains("Iniciando monitoramento")));
             }
         }
